@@ -22,9 +22,9 @@ namespace MyNORREVANSERVICE
             Dispose();
         }
 
-        public Process[] GetProcessByName(string ApLastName)
+        public Process[] GetProcessByName(string processName)
         {
-            Processes = Process.GetProcessesByName(ApLastName);
+            Processes = Process.GetProcessesByName(processName);
             // Count is a snapshot from the latest lookup; GetProcessCount returns 0 until this
             // runs.
             processCount = this.Processes.Count<Process>();
