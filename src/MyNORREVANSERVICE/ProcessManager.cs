@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 
 namespace MyNORREVANSERVICE
 {
@@ -27,7 +26,7 @@ namespace MyNORREVANSERVICE
             Processes = Process.GetProcessesByName(processName);
             // Count is a snapshot from the latest lookup; GetProcessCount returns 0 until this
             // runs.
-            processCount = this.Processes.Count<Process>();
+            processCount = Processes.Length;
             return Processes;
         }
 

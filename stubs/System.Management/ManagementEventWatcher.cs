@@ -1,7 +1,6 @@
 // Stand-in for System.Management: Mono's ManagementEventWatcher.Start throws NotImplementedException and its finalizer
 // throws too. Only what TimerService uses. It reads "WITHIN n" and "TargetInstance.Name = '...'" from the WQL query,
-// looks at the processes of that name every n seconds and raises __InstanceCreationEvent or __InstanceDeletionEvent
-// with TargetInstance (Name, ProcessId).
+// looks at the processes of that name every n seconds and raises __InstanceCreationEvent or __InstanceDeletionEvent.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,11 +25,7 @@ namespace System.Management
 
     public class ManagementBaseObject
     {
-        internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>();
-
         public ManagementPath ClassPath { get; internal set; }
-
-        public object this[string propertyName] => Properties[propertyName];
     }
 
     public class ManagementEventWatcher : IDisposable
@@ -71,8 +66,8 @@ namespace System.Management
         private void Poll(object state)
         {
             var now = FindProcessIds();
-            var events = now.Except(processIds).Select(id => Event("__InstanceCreationEvent", id))
-                .Concat(processIds.Except(now).Select(id => Event("__InstanceDeletionEvent", id))).ToList();
+            var events = now.Except(processIds).Select(id => Event("__InstanceCreationEvent"))
+                .Concat(processIds.Except(now).Select(id => Event("__InstanceDeletionEvent"))).ToList();
             processIds = now;
             foreach (var newEvent in events)
             {
@@ -80,14 +75,9 @@ namespace System.Management
             }
         }
 
-        private ManagementBaseObject Event(string className, int processId)
+        private ManagementBaseObject Event(string className)
         {
-            var targetInstance = new ManagementBaseObject { ClassPath = new ManagementPath { ClassName = "Win32_Process" } };
-            targetInstance.Properties["Name"] = processName;
-            targetInstance.Properties["ProcessId"] = processId;
-            var newEvent = new ManagementBaseObject { ClassPath = new ManagementPath { ClassName = className } };
-            newEvent.Properties["TargetInstance"] = targetInstance;
-            return newEvent;
+            return new ManagementBaseObject { ClassPath = new ManagementPath { ClassName = className } };
         }
     }
 }
