@@ -17,9 +17,10 @@ namespace MyNORREVANSERVICE
         {
             try
             {
-                if (!LoopbackExempt("-s").Contains(PackageFamilyName))
+                var packageFamilyName = PackageFamilyName;
+                if (!LoopbackExempt("-s").Contains(packageFamilyName))
                 {
-                    LoopbackExempt("-a -n=" + PackageFamilyName);
+                    LoopbackExempt("-a -n=" + packageFamilyName);
                 }
             }
             catch (Exception ex)
